@@ -41,6 +41,9 @@ namespace WorldConfigs
                 DirectoryCopy(configPath, dstConfig, true);
                 DirectoryCopy(worldPath, dstWorld, true);
             }
+
+            // The save's Config copy is the base, so each start merges the save's mods afresh.
+            new XmlUtils.ConfigMerger(configPath, modPath, dstConfig).Merge();
         }
 
         /// <summary>

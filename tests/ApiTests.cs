@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Xml.Linq;
 using Xunit;
 
 namespace WorldConfigs
@@ -63,6 +65,33 @@ namespace WorldConfigs
             Start();
 
             Assert.Equal(original, File.ReadAllText(worldFile));
+        }
+
+        [Fact]
+        public void StartMergesSaveModsIntoGameConfig()
+        {
+            string mod = Directory.CreateDirectory(Path.Combine(save, "Mods", "mod")).FullName;
+            File.WriteAllText(Path.Combine(mod, "blocks.xml"),
+                "<blocks><block id=\"1\" name=\"granite\" /><block id=\"50\" name=\"ore\" /></blocks>");
+            File.WriteAllText(Path.Combine(mod, "items.xml"), "<items><item id=\"1\" name=\"pebble\" /></items>");
+            File.WriteAllText(Path.Combine(mod, "ModInfo.xml"),
+                "<ModInfo><remove><blocks><block name=\"dirt\" /></blocks><items><item id=\"2\" /></items></remove></ModInfo>");
+
+            Start();
+
+            Assert.Equal("air=0 granite=1 grass=3 ore=50", Entries(Path.Combine(game, "Data", "Config", "blocks.xml")));
+            Assert.Equal("stick=0 pebble=1", Entries(Path.Combine(game, "Data", "Config", "items.xml")));
+            Assert.Equal(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "game", "Data", "Config", "blocks.xml")),
+                File.ReadAllText(Path.Combine(save, "Config", "blocks.xml")));
+        }
+
+        /// <summary>
+        /// The name=id pairs of a merged file's entries, in document order.
+        /// </summary>
+        internal static string Entries(string path)
+        {
+            XElement root = XElement.Load(path);
+            return string.Join(" ", root.Elements().Select(e => e.Attribute("name").Value + "=" + e.Attribute("id").Value));
         }
     }
 }
