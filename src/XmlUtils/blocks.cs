@@ -16,7 +16,7 @@ namespace WorldConfigs.XmlUtils
         public string outputFilePath;
 
         /// <summary>
-        /// Not read anywhere; ids handed out by name are not checked against it.
+        /// Highest id handed out to a block added by name alone.
         /// </summary>
         private int MAX_ID = 2047;
         private Dictionary<int, XmlNode> idMap = new Dictionary<int, XmlNode>();
@@ -150,9 +150,8 @@ namespace WorldConfigs.XmlUtils
 
             }
 
-            // Free ids are only the gaps at or below the highest base id. For base ids 0,1,3 the
-            // list is [2], so a third new named block finds the list empty and indexing throws.
-            for (int i = 0; i <= maxId; i++)
+            // Free ids are those from 0 to MAX_ID that the base does not use.
+            for (int i = 0; i <= MAX_ID; i++)
             {
                 if (!usedIds.ContainsKey(i)) availableIds.Add(i);
             }
@@ -266,7 +265,7 @@ namespace WorldConfigs.XmlUtils
         }
 
         /// <summary>
-        /// A known name reuses its id; an unknown one takes the lowest free id from the base gaps.
+        /// A known name reuses its id; an unknown one takes the lowest free id.
         /// The id attribute is written onto the copy before insertion.
         /// </summary>
         private bool MergeBlockByName(string blockName, XmlNode blockNode)
@@ -334,10 +333,9 @@ namespace WorldConfigs.XmlUtils
                     {
                         if (childNode.Name == "blocks")
                         {
-                            // Unlike items, every child is handled, so a comment or whitespace
-                            // node has null Attributes here and throws.
                             foreach (XmlNode blockNode in childNode.ChildNodes)
                             {
+                                if (blockNode.Name != "block") continue;
                                 API.WriteLog("Removing Node");
                                 XmlNode id = blockNode.Attributes.GetNamedItem("id");
                                 XmlNode name = blockNode.Attributes.GetNamedItem("name");
@@ -376,8 +374,8 @@ namespace WorldConfigs.XmlUtils
         }
 
         /// <summary>
-        /// Missing ids are ignored. The id stays in idMap and nameMap, so a later replace of the
-        /// same id targets a detached node and throws.
+        /// Missing ids are ignored. The id leaves idMap but stays in nameMap, so a later entry with
+        /// it is appended again.
         /// </summary>
         private bool RemoveBlockById(int blockId)
         {
@@ -388,6 +386,7 @@ namespace WorldConfigs.XmlUtils
                 // The freed id is not returned to availableIds, so new named blocks never reuse
                 // it.
                 outputDoc.DocumentElement.RemoveChild(node);
+                idMap.Remove(blockId);
             }
 
             return true;

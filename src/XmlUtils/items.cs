@@ -15,7 +15,7 @@ namespace WorldConfigs.XmlUtils
         public string outputFilePath;
 
         /// <summary>
-        /// Not read anywhere; ids handed out by name are not checked against it.
+        /// Highest id handed out to an item added by name alone.
         /// </summary>
         private int MAX_ID = 2047;
         private Dictionary<int, XmlNode> idMap = new Dictionary<int, XmlNode>();
@@ -139,9 +139,8 @@ namespace WorldConfigs.XmlUtils
 
             }
 
-            // Free ids are only the gaps at or below the highest base id; once they run out, a new
-            // named item makes availableIds[0] throw.
-            for (int i = 0; i <= maxId; i++)
+            // Free ids are those from 0 to MAX_ID that the base does not use.
+            for (int i = 0; i <= MAX_ID; i++)
             {
                 if (!usedIds.ContainsKey(i)) availableIds.Add(i);
             }
@@ -361,7 +360,8 @@ namespace WorldConfigs.XmlUtils
         }
 
         /// <summary>
-        /// Missing ids are ignored; the id stays in idMap and nameMap and is not freed for reuse.
+        /// Missing ids are ignored; the id leaves idMap but stays in nameMap and is not freed for
+        /// reuse, so a later entry with it is appended again.
         /// </summary>
         private bool RemoveItemById(int itemId)
         {
@@ -369,8 +369,8 @@ namespace WorldConfigs.XmlUtils
             bool isNode = idMap.TryGetValue(itemId, out node);
             if (isNode)
             {
-                // A second removal of the same id throws, since the node is no longer a child.
                 outputDoc.DocumentElement.RemoveChild(node);
+                idMap.Remove(itemId);
             }
 
             return true;
