@@ -110,7 +110,6 @@ namespace WorldConfigs.XmlUtils
             XmlDeclaration xmldecl = outputDoc.CreateXmlDeclaration("1.0", "utf-8", "");
             outputDoc.AppendChild(xmldecl);
             outputDoc.AppendChild(outputRoot);
-            int maxId = 0;
 
             for (int i = 0; i < baseRootNode.ChildNodes.Count; i++)
             {
@@ -134,7 +133,6 @@ namespace WorldConfigs.XmlUtils
                             // A duplicate id or name in the base makes Dictionary.Add throw,
                             // aborting the whole merge.
                             idMap.Add(curId, newNode);
-                            if (curId > maxId) maxId = curId;
                             usedIds.Add(curId, i);
                         }
                     }

@@ -101,7 +101,6 @@ namespace WorldConfigs.XmlUtils
             XmlDeclaration xmldecl = outputDoc.CreateXmlDeclaration("1.0", "utf-8", "");
             outputDoc.AppendChild(xmldecl);
             outputDoc.AppendChild(outputRoot);
-            int maxId = 0;
 
             for (int i = 0; i < baseRootNode.ChildNodes.Count; i++)
             {
@@ -123,7 +122,6 @@ namespace WorldConfigs.XmlUtils
                         {
                             // A duplicate id in the base makes Add throw.
                             idMap.Add(curId, newNode);
-                            if (curId > maxId) maxId = curId;
                             usedIds.Add(curId, i);
                         }
                     }
