@@ -23,14 +23,14 @@ namespace WorldConfigs
             string dstWorld   = UnityEngine.Application.dataPath + Path.DirectorySeparatorChar + ".." + Path.DirectorySeparatorChar + "Data/Worlds" + Path.DirectorySeparatorChar + GamePrefs.GetString(EnumGamePrefs.GameWorld);
             string modPath    = basePath + Path.DirectorySeparatorChar + "WorldConfigs" + Path.DirectorySeparatorChar + "Mods";
 
-            // The presence of the saved Config folder is the only marker checked; if it exists but
-            // the world copy does not, the restore below throws DirectoryNotFoundException.
+            // The presence of the saved Config folder is the only marker checked; a world folder that
+            // is not there, in the game or in the save, is skipped.
             if (!Directory.Exists(configPath))
             {
                 WriteLog("Backing up Base Config Files");
                 // Dir doesnt exist, copy the base folders OVER the wc location
                 DirectoryCopy(dstConfig, configPath, true);
-                DirectoryCopy(dstWorld,  worldPath,  true);
+                if (Directory.Exists(dstWorld)) DirectoryCopy(dstWorld,  worldPath,  true);
             }
             else
             {
@@ -39,7 +39,7 @@ namespace WorldConfigs
                 // Restoring overwrites same-named game files but never deletes files that exist
                 // only in the game folders.
                 DirectoryCopy(configPath, dstConfig, true);
-                DirectoryCopy(worldPath, dstWorld, true);
+                if (Directory.Exists(worldPath)) DirectoryCopy(worldPath, dstWorld, true);
             }
 
             // The save's Config copy is the base, so each start merges the save's mods afresh.

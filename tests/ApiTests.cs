@@ -55,6 +55,18 @@ namespace WorldConfigs
         }
 
         [Fact]
+        public void StartsWithoutWorldFolderInGame()
+        {
+            Directory.Delete(Path.Combine(game, "Data", "Worlds", "Meadow"), true);
+
+            Start();
+            Start();
+
+            Assert.True(File.Exists(Path.Combine(save, "Config", "blocks.xml")));
+            Assert.False(Directory.Exists(Path.Combine(save, "Worlds", "Meadow")));
+        }
+
+        [Fact]
         public void LaterStartRestoresChangedGameFile()
         {
             string worldFile = Path.Combine(game, "Data", "Worlds", "Meadow", "world.txt");

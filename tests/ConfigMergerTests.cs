@@ -47,11 +47,11 @@ namespace WorldConfigs
             File.WriteAllText(Path.Combine(mod, "ModInfo.xml"),
                 "<ModInfo><remove>" + removals + removals.Replace("block", "item") + "</remove></ModInfo>");
             WriteBoth(mod, "<blocks><block id=\"1\" name=\"b2\" /><block id=\"9\" name=\"z\" /><block name=\"a\" />"
-                + "<block name=\"n1\" /><block name=\"n2\" /><block id=\"2\" name=\"c\" /><block name=\"d\" /></blocks>");
+                + "<block id=\"4\" name=\"y\" /><block name=\"n1\" /><block name=\"n2\" /><block id=\"2\" name=\"c\" /><block name=\"d\" /></blocks>");
 
             Assert.True(new ConfigMerger(baseDir, modsDir, outDir).Merge());
 
-            string expected = "a=0 b2=1 z=9 n1=4 n2=5 c=2 d=3";
+            string expected = "a=0 b2=1 z=9 y=4 n1=5 n2=6 c=2 d=3";
             Assert.Equal(expected, ApiTests.Entries(Path.Combine(outDir, "blocks.xml")));
             Assert.Equal(expected, ApiTests.Entries(Path.Combine(outDir, "items.xml")));
         }

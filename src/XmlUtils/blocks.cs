@@ -245,6 +245,8 @@ namespace WorldConfigs.XmlUtils
             else
             {
                 idMap.Add(blockId, importedNode);
+                // A new id is taken, so no name added later may be given it.
+                availableIds.Remove(blockId);
                 outputDoc.DocumentElement.AppendChild(importedNode);
             }
 

@@ -230,6 +230,8 @@ namespace WorldConfigs.XmlUtils
             else
             {
                 idMap.Add(itemId, importedNode);
+                // A new id is taken, so no name added later may be given it.
+                availableIds.Remove(itemId);
                 outputDoc.DocumentElement.AppendChild(importedNode);
             }
 
