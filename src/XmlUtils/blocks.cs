@@ -273,7 +273,7 @@ namespace WorldConfigs.XmlUtils
             XmlNode importedNode = outputDoc.ImportNode(blockNode, true);
             // The cast yields an element for any node named "block", since text and comments
             // cannot carry that name.
-            XmlElement element = importedNode as XmlElement; ;
+            XmlElement element = importedNode as XmlElement;
 
             int blockId = -1;
             if (nameMap.ContainsKey(blockName))

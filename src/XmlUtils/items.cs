@@ -254,7 +254,7 @@ namespace WorldConfigs.XmlUtils
         private bool MergeItemByName(string itemName, XmlNode itemNode)
         {
             XmlNode importedNode = outputDoc.ImportNode(itemNode, true);
-            XmlElement element = importedNode as XmlElement; ;
+            XmlElement element = importedNode as XmlElement;
 
             int itemId = -1;
             if (nameMap.ContainsKey(itemName))
